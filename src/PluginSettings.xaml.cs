@@ -38,7 +38,7 @@ namespace WABSPublisherForExpressionEncoder
             // because publishing rejects an empty one.
             tbAccountName.Text="devstoreaccount1";
             tbSharedKey.Text="Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
-            tbEndPoint.Text="http://127.0.0.1:10000";
+            tbEndPoint.Text="http://127.0.0.1:10000/devstoreaccount1";
             tbContainer.Text = "encoded-videos";
         }
 

@@ -269,9 +269,10 @@ namespace WABSPublisherForExpressionEncoder
             try {
                 //make a builder appended with azure FQN
                 UriBuilder urlBuilder = new UriBuilder(endPoint);
-                // Only the file name is kept, so files with the same name in different folders map
-                // to the same blob.
-                urlBuilder.Path = container.Name + "/" + Path.GetFileName(path);
+                // The endpoint's own path (a path-style account) stays before the container. Only
+                // the file name is kept, so files with the same name in different folders map to
+                // the same blob.
+                urlBuilder.Path = urlBuilder.Path.TrimEnd('/') + "/" + container.Name + "/" + Path.GetFileName(path);
 
                 if (progress != null) { progress.Invoke(0, "Beginning transfer.."); }
 
@@ -500,14 +501,14 @@ namespace WABSPublisherForExpressionEncoder
         }
 
         /// <summary>
-        /// Hex text of the MD5 of buffer[0..count), with bytes separated by hyphens. A new MD5
+        /// Base64 text of the MD5 of buffer[0..count), as a block's Content-MD5 takes it. A new MD5
         /// instance is created for every block.
         /// </summary>
         private static string GetHash(byte[] buffer, int count)
         {
 
             MD5 md5 = MD5.Create();
-            return BitConverter.ToString(md5.ComputeHash(buffer, 0, count));
+            return Convert.ToBase64String(md5.ComputeHash(buffer, 0, count));
         }
     }
 }
