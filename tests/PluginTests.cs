@@ -59,14 +59,14 @@ public class PluginTests : IDisposable
         return plugin;
     }
 
-    string File(string name, byte[] bytes)
+    string WriteFile(string name, byte[] bytes)
     {
         string path = Path.Combine(folder, name);
-        System.IO.File.WriteAllBytes(path, bytes);
+        File.WriteAllBytes(path, bytes);
         return path;
     }
 
-    static byte[] Random(int length, int seed)
+    static byte[] RandomBytes(int length, int seed)
     {
         byte[] bytes = new byte[length];
         new Random(seed).NextBytes(bytes);
@@ -130,18 +130,18 @@ public class PluginTests : IDisposable
     {
         WindowsAzureBlobPublisherPlugin empty = new WindowsAzureBlobPublisherPlugin();
         Load(empty.LoadJobSettings, Job(Key, Account, Endpoint, "", ""));
-        Assert.Equal("Invalid container name", Assert.Throws<Exception>(() => empty.PerformPublish(folder, new[] { File("a.wmv", new byte[1]) })).Message);
+        Assert.Equal("Invalid container name", Assert.Throws<Exception>(() => empty.PerformPublish(folder, new[] { WriteFile("a.wmv", new byte[1]) })).Message);
 
         var files = new Dictionary<string, (byte[] Bytes, string Type)>
         {
-            ["clip.wmv"] = (Random(5 * 1024 * 1024, 1), "video/x-ms-wmv"),
+            ["clip.wmv"] = (RandomBytes(5 * 1024 * 1024, 1), "video/x-ms-wmv"),
             ["Default.HTML"] = (Encoding.UTF8.GetBytes("<html></html>"), "text/html"),
             ["notes.txt"] = (Encoding.UTF8.GetBytes("notes"), "application/octet-stream"),
         };
         WindowsAzureBlobPublisherPlugin plugin = Publisher();
         List<string> reports = new List<string>();
         plugin.Progress += (message, percent) => reports.Add(message);
-        plugin.PerformPublish(folder, files.Select(f => File(f.Key, f.Value.Bytes)).ToArray());
+        plugin.PerformPublish(folder, files.Select(f => WriteFile(f.Key, f.Value.Bytes)).ToArray());
 
         foreach (var file in files)
         {
@@ -156,15 +156,15 @@ public class PluginTests : IDisposable
     [Fact]
     public async Task PublishResumesFromStagedBlocks()
     {
-        byte[] bytes = Random(5 * 1024 * 1024, 2);
-        byte[] other = Random(bytes.Length, 3);
+        byte[] bytes = RandomBytes(5 * 1024 * 1024, 2);
+        byte[] other = RandomBytes(bytes.Length, 3);
         BlockBlobClient partial = BlobClient("partial.wmv");
         partial.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(1)), new MemoryStream(other, 0, Block));
         BlockBlobClient whole = BlobClient("whole.wmv");
         for (int i = 0; i < 3; i++)
             whole.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(i + 1)), new MemoryStream(other, i * Block, Math.Min(Block, other.Length - i * Block)));
 
-        Publisher().PerformPublish(folder, new[] { File("partial.wmv", bytes), File("whole.wmv", bytes) });
+        Publisher().PerformPublish(folder, new[] { WriteFile("partial.wmv", bytes), WriteFile("whole.wmv", bytes) });
 
         Assert.Equal(other.Take(Block).Concat(bytes.Skip(Block)), await (await Get("partial.wmv")).Content.ReadAsByteArrayAsync());
         Assert.Equal(other, await (await Get("whole.wmv")).Content.ReadAsByteArrayAsync());
@@ -175,7 +175,7 @@ public class PluginTests : IDisposable
     {
         WindowsAzureBlobPublisherPlugin plugin = Publisher();
         plugin.Progress += (message, percent) => plugin.Cancel();
-        plugin.PerformPublish(folder, new[] { File("first.wmv", Random(5 * 1024 * 1024, 4)), File("second.wmv", new byte[10]) });
+        plugin.PerformPublish(folder, new[] { WriteFile("first.wmv", RandomBytes(5 * 1024 * 1024, 4)), WriteFile("second.wmv", new byte[10]) });
         Assert.Equal(HttpStatusCode.NotFound, (await Get("second.wmv")).StatusCode);
     }
 }
