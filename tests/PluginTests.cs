@@ -78,12 +78,6 @@ public class PluginTests : IDisposable
         return anonymous.GetAsync(Endpoint + "/" + container + "/" + name);
     }
 
-    BlockBlobClient BlobClient(string name)
-    {
-        new BlobContainerClient(new Uri(Endpoint + "/" + container), new StorageSharedKeyCredential(Account, Key)).CreateIfNotExists();
-        return new BlockBlobClient(new Uri(Endpoint + "/" + container + "/" + name), new StorageSharedKeyCredential(Account, Key));
-    }
-
     [Fact]
     public void JobSettingsRoundTripKeepOmittedValuesAndNeedTheRoot()
     {
@@ -158,9 +152,11 @@ public class PluginTests : IDisposable
     {
         byte[] bytes = RandomBytes(5 * 1024 * 1024, 2);
         byte[] other = RandomBytes(bytes.Length, 3);
-        BlockBlobClient partial = BlobClient("partial.wmv");
+        BlobContainerClient staging = new BlobContainerClient(new Uri(Endpoint + "/" + container), new StorageSharedKeyCredential(Account, Key));
+        staging.Create();
+        BlockBlobClient partial = staging.GetBlockBlobClient("partial.wmv");
         partial.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(1)), new MemoryStream(other, 0, Block));
-        BlockBlobClient whole = BlobClient("whole.wmv");
+        BlockBlobClient whole = staging.GetBlockBlobClient("whole.wmv");
         for (int i = 0; i < 3; i++)
             whole.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(i + 1)), new MemoryStream(other, i * Block, Math.Min(Block, other.Length - i * Block)));
 
