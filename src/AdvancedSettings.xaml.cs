@@ -129,8 +129,9 @@ namespace WABSPublisherForExpressionEncoder
             simpleSettingsUi.previewurl.ToolTip = url;
             simpleSettingsUi.tridentHost.Refresh(System.Windows.Forms.WebBrowserRefreshOption.Completely);
             // Loads a blank page so the placeholder text can be written while the real URL loads.
+            // Before the first page has loaded there is no document, and no placeholder.
             simpleSettingsUi.tridentHost.Navigate("");
-            simpleSettingsUi.tridentHost.Document.Write("Contacting Windows Azure CDN");
+            simpleSettingsUi.tridentHost.Document?.Write("Contacting Windows Azure CDN");
             simpleSettingsUi.tridentHost.Navigate(url);
             simpleSettingsUi.codeDisplay.Text = string.Format("<iframe src=\"{0}\" Width=\"500\" Height=\"283\"></iframe>", url);
         }
@@ -142,7 +143,14 @@ namespace WABSPublisherForExpressionEncoder
                 // Get references
                 StorageCredentialsAccountAndKey Credentials = new StorageCredentialsAccountAndKey(WASBAccountSettings.AccountName, WASBAccountSettings.AccountSharedKey);
                 CloudBlobClient client = new CloudBlobClient(WASBAccountSettings.BlobStorageEndpoint, Credentials);
-                ((CloudBlobContainer)containers.SelectedItem).Delete();
+                try
+                {
+                    ((CloudBlobContainer)containers.SelectedItem).Delete();
+                }
+                catch (Exception ex)
+                {
+                    pluginHost.ShowMessageBox(ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 // Relists right away so the deleted container disappears from the list.
                 refreshContainers(0);
             }

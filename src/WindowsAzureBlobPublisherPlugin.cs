@@ -283,6 +283,9 @@ namespace WABSPublisherForExpressionEncoder
                 // Number of 2 MB (2097152-byte) blocks, rounded up. Example: a 5242880-byte file
                 // is 2 full blocks plus 1048576 bytes, so 3 blocks. An empty file gives 0.
                 long fileBlocks = fi.Length / 2097152 + (fi.Length % 2097152 > 0 ? 1 : 0);
+                // Every block ID ends with the file's last write time, so blocks left by another
+                // version of the file are not taken for this one.
+                byte[] stamp = BitConverter.GetBytes(fi.LastWriteTimeUtc.Ticks);
 
                 // 0 uploads the whole file, a positive value resumes at that block, and -1 skips
                 // straight to the commit.
@@ -290,9 +293,9 @@ namespace WABSPublisherForExpressionEncoder
             
                 try 
                 {
-                    // Resuming assumes the uncommitted blocks are the first N blocks of this same
-                    // file, in order.
-                    IEnumerable<ListBlockItem> BlobsOK = Blob.DownloadBlockList(BlockListingFilter.Uncommitted); // this throws a StorageClientException if the blob doesn't exist yet
+                    // Resuming assumes the uncommitted blocks with this file's stamp are its first N
+                    // blocks, in order.
+                    IEnumerable<ListBlockItem> BlobsOK = Blob.DownloadBlockList(BlockListingFilter.Uncommitted).Where(b => Convert.FromBase64String(b.Name).Skip(4).SequenceEqual(stamp)); // this throws a StorageClientException if the blob doesn't exist yet
                     
                     // A count of 0, or one larger than fileBlocks, leaves startBlock at 0 and the
                     // whole file is sent again.
@@ -355,14 +358,16 @@ namespace WABSPublisherForExpressionEncoder
 
                                 using (AutoResetEvent ev = new AutoResetEvent(false))
                                 {
-                                    // The block ID is the Base64 text of the 4-byte int bsize + 1,
-                                    // so every ID has the same length. The IDs are 1-based: block
-                                    // 0 gets the ID for 1. The commit list below rebuilds IDs the
-                                    // same way.
-                                    Blob.BeginPutBlock(Convert.ToBase64String(BitConverter.GetBytes(bsize + 1)), ms, MD5,
+                                    // The block ID is the Base64 text of the 4-byte int bsize + 1
+                                    // and the 8-byte stamp, so every ID has the same length. The
+                                    // IDs are 1-based: block 0 gets the ID for 1. The commit list
+                                    // below rebuilds IDs the same way.
+                                    Exception failure = null;
+                                    Blob.BeginPutBlock(Convert.ToBase64String(BitConverter.GetBytes(bsize + 1).Concat(stamp).ToArray()), ms, MD5,
                                         update = (result) =>
                                         {
-                                            // Failures are only logged. The event is always set in
+                                            // A failure is kept and thrown once the wait ends, so the
+                                            // file is not committed. The event is always set in
                                             // finally, so the waiting loop below always wakes.
                                             try
                                             {
@@ -372,6 +377,7 @@ namespace WABSPublisherForExpressionEncoder
                                             catch (Exception e)
                                             {
                                                 Debug.WriteLine(e.Message);
+                                                failure = e;
                                             }
                                             finally
                                             {
@@ -430,6 +436,9 @@ namespace WABSPublisherForExpressionEncoder
                                         }
 
                                     }
+
+                                    if (failure != null)
+                                        throw failure;
                                 }
                             }
                             bsize++;
@@ -446,9 +455,9 @@ namespace WABSPublisherForExpressionEncoder
 
                 for(int i=0;i<fileBlocks;i++)
                 {
-                    // Must build IDs exactly as the upload does (i + 1, 4-byte int, Base64), or
-                    // the commit names blocks that do not exist.
-                    parts[i] = Convert.ToBase64String(BitConverter.GetBytes(i+1));
+                    // Must build IDs exactly as the upload does (i + 1, 4-byte int, stamp, Base64),
+                    // or the commit names blocks that do not exist.
+                    parts[i] = Convert.ToBase64String(BitConverter.GetBytes(i+1).Concat(stamp).ToArray());
                 }
                 
                 //Write the azure block list, this builds the blob from the parts
@@ -507,8 +516,8 @@ namespace WABSPublisherForExpressionEncoder
         private static string GetHash(byte[] buffer, int count)
         {
 
-            MD5 md5 = MD5.Create();
-            return Convert.ToBase64String(md5.ComputeHash(buffer, 0, count));
+            using (MD5 md5 = MD5.Create())
+                return Convert.ToBase64String(md5.ComputeHash(buffer, 0, count));
         }
     }
 }

@@ -148,22 +148,27 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
-    public async Task PublishResumesFromStagedBlocks()
+    public async Task PublishResumesFromStagedBlocksOfTheSameFileOnly()
     {
         byte[] bytes = RandomBytes(5 * 1024 * 1024, 2);
         byte[] other = RandomBytes(bytes.Length, 3);
+        string[] paths = { WriteFile("partial.wmv", bytes), WriteFile("whole.wmv", bytes), WriteFile("reencoded.wmv", bytes) };
         BlobContainerClient staging = new BlobContainerClient(new Uri(Endpoint + "/" + container), new StorageSharedKeyCredential(Account, Key));
         staging.Create();
-        BlockBlobClient partial = staging.GetBlockBlobClient("partial.wmv");
-        partial.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(1)), new MemoryStream(other, 0, Block));
-        BlockBlobClient whole = staging.GetBlockBlobClient("whole.wmv");
-        for (int i = 0; i < 3; i++)
-            whole.StageBlock(Convert.ToBase64String(BitConverter.GetBytes(i + 1)), new MemoryStream(other, i * Block, Math.Min(Block, other.Length - i * Block)));
+        void Stage(string name, int blocks, long ticks)
+        {
+            for (int i = 0; i < blocks; i++)
+                staging.GetBlockBlobClient(name).StageBlock(Convert.ToBase64String(BitConverter.GetBytes(i + 1).Concat(BitConverter.GetBytes(ticks)).ToArray()), new MemoryStream(other, i * Block, Math.Min(Block, other.Length - i * Block)));
+        }
+        Stage("partial.wmv", 1, File.GetLastWriteTimeUtc(paths[0]).Ticks);
+        Stage("whole.wmv", 3, File.GetLastWriteTimeUtc(paths[1]).Ticks);
+        Stage("reencoded.wmv", 3, File.GetLastWriteTimeUtc(paths[2]).Ticks - 1);
 
-        Publisher().PerformPublish(folder, new[] { WriteFile("partial.wmv", bytes), WriteFile("whole.wmv", bytes) });
+        Publisher().PerformPublish(folder, paths);
 
         Assert.Equal(other.Take(Block).Concat(bytes.Skip(Block)), await (await Get("partial.wmv")).Content.ReadAsByteArrayAsync());
         Assert.Equal(other, await (await Get("whole.wmv")).Content.ReadAsByteArrayAsync());
+        Assert.Equal(bytes, await (await Get("reencoded.wmv")).Content.ReadAsByteArrayAsync());
     }
 
     [Fact]

@@ -107,6 +107,7 @@ namespace Microsoft.WindowsAzure.StorageClient
     /// </summary>
     public class ListBlockItem
     {
+        public string Name { get; set; }
     }
 
     public class BlobProperties
@@ -143,7 +144,7 @@ namespace Microsoft.WindowsAzure.StorageClient
         {
             try
             {
-                return blob.GetBlockList(BlockListTypes.Uncommitted).Value.UncommittedBlocks.Select(block => new ListBlockItem()).ToList();
+                return blob.GetBlockList(BlockListTypes.Uncommitted).Value.UncommittedBlocks.Select(block => new ListBlockItem { Name = block.Name }).ToList();
             }
             catch (RequestFailedException e)
             {
