@@ -295,7 +295,7 @@ namespace WABSPublisherForExpressionEncoder
                 {
                     // Resuming assumes the uncommitted blocks with this file's stamp are its first N
                     // blocks, in order.
-                    IEnumerable<ListBlockItem> BlobsOK = Blob.DownloadBlockList(BlockListingFilter.Uncommitted).Where(b => Convert.FromBase64String(b.Name).Skip(4).SequenceEqual(stamp)); // this throws a StorageClientException if the blob doesn't exist yet
+                    IEnumerable<ListBlockItem> BlobsOK = Blob.DownloadBlockList(BlockListingFilter.Uncommitted).Where(b => Convert.FromBase64String(b.Name).Skip(4).SequenceEqual(stamp)).ToList(); // this throws a StorageClientException if the blob doesn't exist yet
                     
                     // A count of 0, or one larger than fileBlocks, leaves startBlock at 0 and the
                     // whole file is sent again.
