@@ -16,7 +16,7 @@ namespace WABSPublisherForExpressionEncoder
     /// <summary>
     /// Class defining the plugin.
     /// </summary>
-    [global::Microsoft.Expression.Encoder.Plugins.Publishing.EncoderPluginAttribute("Windows Azure Blob Storage", "Windows Azure Blob Storage Publisher for Expression Encoder")]
+    [EncoderPlugin("Windows Azure Blob Storage", "Windows Azure Blob Storage Publisher for Expression Encoder")]
     public class WindowsAzureBlobPublisherPlugin : PublishPlugin
     {
         private WindowsAzureBlobStorageAccountProperties publishAccountProperties;
