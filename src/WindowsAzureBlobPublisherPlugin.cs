@@ -310,7 +310,7 @@ namespace WABSPublisherForExpressionEncoder
                   
                     
                 } 
-                catch (StorageClientException e) {}
+                catch (StorageClientException) {}
 
                 
                 //get reader to read and encode portions of the file
@@ -345,17 +345,12 @@ namespace WABSPublisherForExpressionEncoder
                             if (read == 0)
                                 break;
 
-                            string MD5;
-
                             //md5 hash the buffer
-                            MD5 = GetHash(buffer, read);
+                            string MD5 = GetHash(buffer, read);
 
                             //write the segment to the Blob
                             using (var ms = new MemoryStream(buffer, 0, read))
                             {
-                                //update is called back when the buffer is written
-                                AsyncCallback update = null;
-
                                 using (AutoResetEvent ev = new AutoResetEvent(false))
                                 {
                                     // The block ID is the Base64 text of the 4-byte int bsize + 1
@@ -364,7 +359,7 @@ namespace WABSPublisherForExpressionEncoder
                                     // below rebuilds IDs the same way.
                                     Exception failure = null;
                                     Blob.BeginPutBlock(Convert.ToBase64String(BitConverter.GetBytes(bsize + 1).Concat(stamp).ToArray()), ms, MD5,
-                                        update = (result) =>
+                                        (result) =>
                                         {
                                             // A failure is kept and thrown once the wait ends, so the
                                             // file is not committed. The event is always set in
