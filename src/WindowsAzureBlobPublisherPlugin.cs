@@ -295,15 +295,15 @@ namespace WABSPublisherForExpressionEncoder
                 {
                     // Resuming assumes the uncommitted blocks with this file's stamp are its first N
                     // blocks, in order.
-                    IEnumerable<ListBlockItem> BlobsOK = Blob.DownloadBlockList(BlockListingFilter.Uncommitted).Where(b => Convert.FromBase64String(b.Name).Skip(4).SequenceEqual(stamp)).ToList(); // this throws a StorageClientException if the blob doesn't exist yet
+                    IEnumerable<ListBlockItem> uncommittedBlocks = Blob.DownloadBlockList(BlockListingFilter.Uncommitted).Where(b => Convert.FromBase64String(b.Name).Skip(4).SequenceEqual(stamp)).ToList(); // this throws a StorageClientException if the blob doesn't exist yet
                     
                     // A count of 0, or one larger than fileBlocks, leaves startBlock at 0 and the
                     // whole file is sent again.
-                    if(BlobsOK.Count() > 0 && BlobsOK.Count() < fileBlocks) {
+                    if(uncommittedBlocks.Count() > 0 && uncommittedBlocks.Count() < fileBlocks) {
                         Debug.Write("Patial upload detected");
-                        startBlock = BlobsOK.Count();
+                        startBlock = uncommittedBlocks.Count();
                     }   
-                    else if(BlobsOK.Count() == fileBlocks) { 
+                    else if(uncommittedBlocks.Count() == fileBlocks) { 
                         startBlock = -1; //no need to redo the file
                     }
                     
@@ -324,14 +324,14 @@ namespace WABSPublisherForExpressionEncoder
                         byte[] buffer = new byte[2097152];
 
                         //if we are starting partially disgard thefile forward.
-                        int bsize = 0;
+                        int blockIndex = 0;
                         int read = 0;
                         if (startBlock >= 1)
                         {
-                            // Skips the bytes already held by uncommitted blocks. bsize is set to
+                            // Skips the bytes already held by uncommitted blocks. blockIndex is set to
                             // match, so block IDs continue from the right number.
                             fileStream.Seek(2097152L * startBlock, SeekOrigin.Begin);
-                            bsize = startBlock;
+                            blockIndex = startBlock;
 
                         }
 
@@ -353,12 +353,12 @@ namespace WABSPublisherForExpressionEncoder
                             {
                                 using (AutoResetEvent ev = new AutoResetEvent(false))
                                 {
-                                    // The block ID is the Base64 text of the 4-byte int bsize + 1
+                                    // The block ID is the Base64 text of the 4-byte int blockIndex + 1
                                     // and the 8-byte stamp, so every ID has the same length. The
                                     // IDs are 1-based: block 0 gets the ID for 1. The commit list
                                     // below rebuilds IDs the same way.
                                     Exception failure = null;
-                                    Blob.BeginPutBlock(Convert.ToBase64String(BitConverter.GetBytes(bsize + 1).Concat(stamp).ToArray()), ms, MD5,
+                                    Blob.BeginPutBlock(Convert.ToBase64String(BitConverter.GetBytes(blockIndex + 1).Concat(stamp).ToArray()), ms, MD5,
                                         (result) =>
                                         {
                                             // A failure is kept and thrown once the wait ends, so the
@@ -394,10 +394,10 @@ namespace WABSPublisherForExpressionEncoder
                                         try
                                         {
                                             // Bytes in earlier blocks plus this block's stream
-                                            // position, as a share of the file. Example: bsize 1,
+                                            // position, as a share of the file. Example: blockIndex 1,
                                             // position 1048576, length 5242880 gives 3145728 /
                                             // 5242880 = 60%. Any conversion failure leaves 0.
-                                            prog = Convert.ToInt32(100 * ((Convert.ToDecimal(bsize * 2097152L + ms.Position)) / Convert.ToDecimal(fi.Length)));
+                                            prog = Convert.ToInt32(100 * ((Convert.ToDecimal(blockIndex * 2097152L + ms.Position)) / Convert.ToDecimal(fi.Length)));
                                         }
                                         catch
                                         {
@@ -436,7 +436,7 @@ namespace WABSPublisherForExpressionEncoder
                                         throw failure;
                                 }
                             }
-                            bsize++;
+                            blockIndex++;
 
                         } while (read > 0);
 
