@@ -31,7 +31,7 @@ namespace WABSPublisherForExpressionEncoder
             DataContext = WASBAccountSettings;
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void btUseLocal_Click(object sender, RoutedEventArgs e)
         {
             // Fills the fields with the local storage emulator's account and address. Through the
             // two-way bindings these also become the saved settings. A container name is included
