@@ -21,7 +21,7 @@ namespace WABSPublisherForExpressionEncoder
             m_Size = new Size(size, size * 3 / 4);
             foreach (UIElement child in this.Children)
             {
-               System.Windows.FrameworkElement el = (System.Windows.FrameworkElement)(child);
+               FrameworkElement el = (FrameworkElement)child;
                 // Children are forced to the box in whole pixels.
                 el.Width = (int)m_Size.Width;
                 el.Height = (int)m_Size.Height;
