@@ -405,7 +405,7 @@ namespace WABSPublisherForExpressionEncoder
 
                                         if (progress != null)
                                         {
-                                            progress.Invoke(prog, String.Format("Uploading..."));
+                                            progress.Invoke(prog, "Uploading...");
                                         }
 
                                         if (ev.WaitOne(150, false))
@@ -415,14 +415,14 @@ namespace WABSPublisherForExpressionEncoder
                                         {
                                             if (cancel.Invoke())
                                             {
-                                                progress.Invoke(prog, String.Format("Aborting..."));
+                                                progress.Invoke(prog, "Aborting...");
                                                 // Disposing the stream makes the pending put fail.
                                                 // The code then waits for its callback, because the
                                                 // event is disposed when the using block ends.
                                                 ms.Dispose(); //forces exception in reader
                                                 //clean up anyway
                                                 ev.WaitOne();
-                                                progress.Invoke(100, String.Format("Aborted"));
+                                                progress.Invoke(100, "Aborted");
                                                 // Returning here skips PutBlockList, so the blocks
                                                 // sent so far stay uncommitted and a later publish
                                                 // can resume from them.
